@@ -1,0 +1,110 @@
+using System;
+using System.Net;
+using System.IO;
+using System.Threading;
+using System.Text;
+using System.Windows;
+
+namespace WidgetContentRouter
+{
+    public class WidgetContentRouter
+    {
+        protected internal WidgetContentRouter() { }
+        
+        /// <summary>
+        /// Using the GetInstance to return our Singleton object.
+        /// </summary>
+        public static WidgetContentRouter GetInstance()
+        {
+            lock (m_objInstanceLock)
+            {
+                if (m_Instance == null)
+                {
+                    m_Instance = new WidgetContentRouter();
+                }
+            }
+            return m_Instance;
+        }
+
+        private static object m_objInstanceLock = new object();
+        private static WidgetContentRouter m_Instance = null;
+
+        public delegate void Delegate_WCRDownload(string strJSON);
+        private Delegate_WCRDownload WCRDownload;
+        public event Delegate_WCRDownload OnWCRDownloadFinished
+        {
+            add
+            {
+                Delegate_WCRDownload preValue;
+                Delegate_WCRDownload original_Value;
+                do
+                {
+                    original_Value = WCRDownload;
+                    preValue = (Delegate_WCRDownload)Delegate.Combine(original_Value, value);
+                } while (original_Value != Interlocked.CompareExchange<Delegate_WCRDownload>(ref WCRDownload, preValue, original_Value));
+            }
+
+            remove
+            {
+                Delegate_WCRDownload preValue;
+                Delegate_WCRDownload original_Value;
+                do
+                {
+                    original_Value = WCRDownload;
+                    preValue = (Delegate_WCRDownload)Delegate.Remove(original_Value, value);
+                } while (original_Value != Interlocked.CompareExchange<Delegate_WCRDownload>(ref WCRDownload, preValue, original_Value));
+            }
+
+        }
+
+        private void ResponseCallback(IAsyncResult asynchronousResult)
+        {
+            try
+            {
+                HttpWebResponse response = (HttpWebResponse)m_HttpWebRequest.EndGetResponse(asynchronousResult);
+                StreamReader reader = new StreamReader(response.GetResponseStream());
+                String strReturn = reader.ReadToEnd();
+                WCRDownload(strReturn);
+                reader.Close();
+                response.Close();
+            }
+            catch (WebException)
+            {
+                WCRDownload(string.Empty);
+            }
+        }
+
+        private void GetStreamCallback(IAsyncResult asynchronousResult)
+        {
+            RequestMessage req = (RequestMessage)asynchronousResult.AsyncState;
+            String strRequest = "mid=" + req.Mid + "&sku=" + req.Sku + "&cid=" + req.Cid;
+            if (req.Pty != null && req.Pty != "") {
+                strRequest += "&pty=" + req.Pty;
+            }
+            UTF8Encoding utf8 = new UTF8Encoding();
+            byte[] bytesDOWNLOAD_PACKAGE  = utf8.GetBytes(strRequest);
+            Stream stream = m_HttpWebRequest.EndGetRequestStream(asynchronousResult);
+            stream.Write(bytesDOWNLOAD_PACKAGE, 0, bytesDOWNLOAD_PACKAGE.Length);
+            stream.Close();
+            m_HttpWebRequest.BeginGetResponse(new AsyncCallback(ResponseCallback), req);
+        }
+        
+        private HttpWebRequest m_HttpWebRequest;
+
+        public void RequestMessage(IRequestMessage request)
+        {
+            RequestMessage req = (RequestMessage)request;
+            if (req == null || req.URL == null)
+            {
+                WCRDownload(string.Empty);
+                return;
+            }
+
+            m_HttpWebRequest = (HttpWebRequest)WebRequest.Create(req.URL);
+            m_HttpWebRequest.Method = "POST";
+            m_HttpWebRequest.ContentType = "application/x-www-form-urlencoded";
+            m_HttpWebRequest.Headers["X-Client-ID"] = "IMSI=TEST";
+            m_HttpWebRequest.BeginGetRequestStream(new AsyncCallback(GetStreamCallback), req);
+        }
+    }
+}

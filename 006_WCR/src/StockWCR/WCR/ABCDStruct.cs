@@ -1,0 +1,6 @@
+struct ABCDStruct {
+  public uint A;
+  public uint B;
+  public uint C;
+  public uint D;
+}
