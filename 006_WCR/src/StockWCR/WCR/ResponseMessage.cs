@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ServiceModel.Web;
 
 
 namespace StockWCR
@@ -17,5 +16,21 @@ namespace StockWCR
         List<String> Urls { get; set; }
         String Hash { get; set; }
     };
+
+    /// <summary>
+    /// The content router's answer, read from its JSON: each property is a JSON key.
+    /// </summary>
+    public class ResponseMessage : IResponseMessage
+    {
+        public String Logo1 { get; set; }
+        public String Logo2 { get; set; }
+        public String String1 { get; set; }
+        public String String2 { get; set; }
+        public String String3 { get; set; }
+        public String Link1 { get; set; }
+        public String Link2 { get; set; }
+        public List<String> Urls { get; set; }
+        public String Hash { get; set; }
+    }
 
 }

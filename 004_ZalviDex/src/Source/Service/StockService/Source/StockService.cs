@@ -15,7 +15,6 @@ using System.IO.IsolatedStorage;
 using System.Threading; 
 using System.Net.NetworkInformation;
 using System.Diagnostics;
-using Microsoft.Phone.Controls;
 using HttpDownloader;
 using StockWCR;
 using BRARIBEX.Debug.Log;
@@ -2425,7 +2424,7 @@ namespace ZalviDex
                 for (int j = 0; j < m_Symbols.Length; ++j)
                 {
                     SymbolInfo symbol = m_Symbols[j];
-                    for (int i = 0; i < (int)CHARTINDEX.CHARTINDEX_COUNT; ++i)
+                    for (int i = 0; i < (int)CHARTINDEX.CHART_MAX; ++i)
                     {
                         try
                         {
@@ -2761,7 +2760,7 @@ namespace ZalviDex
                     for (int j = 0; j < _Symbols.Length; ++j)
                     {
                         SymbolInfo symbol = (SymbolInfo)_Symbols[j];
-                        for (int i = 0; i < (int)CHARTINDEX.CHARTINDEX_COUNT; ++i)
+                        for (int i = 0; i < (int)CHARTINDEX.CHART_MAX; ++i)
                         {
                             string strFilename = GetFileNameOfChart(symbol, i);
                             if (m_ISStore.FileExists(strFilename))
