@@ -51,20 +51,11 @@ namespace StockWidget.Tests
             SetStatic(typeof(WCR_Mgr), "instance", null);
             SetStatic(typeof(StockService), "m_Instance", null);
             SetStatic(typeof(StockService), "m_Mgr", WCR_Mgr.GetInst());
-            foreach (string szQueue in new string[] { "m_ChartParameter", "m_QuotesParameter" })
-            {
-                SetStatic(typeof(StockService), szQueue, Activator.CreateInstance(GetStatic(typeof(StockService), szQueue).FieldType));
-            }
-        }
-
-        private static FieldInfo GetStatic(Type type, string szName)
-        {
-            return type.GetField(szName, BindingFlags.Static | BindingFlags.NonPublic);
         }
 
         private static void SetStatic(Type type, string szName, object value)
         {
-            GetStatic(type, szName).SetValue(null, value);
+            type.GetField(szName, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, value);
         }
 
         /// <summary>

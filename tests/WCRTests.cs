@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Threading;
 using StockWCR;
 using Xunit;
 
@@ -19,6 +21,71 @@ namespace StockWidget.Tests
             Assert.Equal("http://m.finance-portal.example/widget/finance/delayedquotes", mgr.GetWebsiteLink(WEB_LINK.QuotesLink));
             Assert.Equal(new Uri("/StockWCR;component/Res/Generic/Images/Yahoo logo.png", UriKind.Relative), mgr.GetLogoImgSrc().UriSource);
             Assert.NotNull(typeof(WCR_Mgr).Assembly.GetManifestResourceStream("Res/Generic/Images/Yahoo logo.png"));
+        }
+
+        // asks WCR_Mgr for every server URL and waits for them
+        private static string[] GetServerURLs(WCR_Mgr mgr)
+        {
+            string[] urls = new string[(int)SERVER_URL.MAX];
+            CountdownEvent answered = new CountdownEvent(urls.Length);
+            for (int i = 0; i < urls.Length; ++i)
+            {
+                mgr.AsyncGetStockServerURL((SERVER_URL)i, (sender, e) =>
+                {
+                    WCRServerURLAvailableEventArgs args = (WCRServerURLAvailableEventArgs)e;
+                    urls[(int)args.UrlType] = args.szServerURL;
+                    answered.Signal();
+                });
+            }
+            Assert.True(answered.Wait(20000));
+            return urls;
+        }
+
+        [Fact]
+        public void OverDueContentIsFetchedSavedAndReadBackAtTheNextStart()
+        {
+            Network.UseServer();
+            App.Restart(App.DEVICE);
+            WCR_Mgr mgr = WCR_Mgr.GetInst();
+            ManualResetEvent updated = new ManualResetEvent(false);
+            mgr.WCRContentUpdatedEvent += (sender, e) => updated.Set();
+            int nRouterRequests = Network.Requests("/wcr/content").Length;
+
+            string[] urls = GetServerURLs(mgr);
+            Assert.True(updated.WaitOne(20000));
+
+            Assert.Equal("mid=PD7220000&sku=401&cid=BRARI001", Network.Requests("/wcr/content")[nRouterRequests].szBody);
+            Assert.StartsWith("http://quotes.wcr-gateway.example/dgw?", urls[(int)SERVER_URL.GetQuotes]);
+            Assert.StartsWith("http://chart.wcr-gateway.example/dgw?", urls[(int)SERVER_URL.GetChart]);
+            Assert.StartsWith("http://symbol.wcr-gateway.example/dgw?", urls[(int)SERVER_URL.GetSymbol]);
+            Assert.Equal("MARKETS", mgr.GetInfoString(INFO_STRING.Finance));
+            Assert.Equal("- Market News", mgr.GetInfoString(INFO_STRING.RelatedNews));
+            Assert.Equal("http://m.finance-portal.example/widget/markets/delayedquotes", mgr.GetWebsiteLink(WEB_LINK.QuotesLink));
+            Assert.NotNull(mgr.GetLogoImgSrc().Source);
+
+            App.Restart(App.DEVICE, false);
+            mgr = WCR_Mgr.GetInst();
+            Assert.Equal("Quotes delayed 15 min", mgr.GetInfoString(INFO_STRING.QuotesDelay));
+            Assert.Equal("http://m.finance-portal.example/widget/markets", mgr.GetWebsiteLink(WEB_LINK.FinanceLink));
+            MemoryStream logo = new MemoryStream();
+            mgr.GetLogoImgSrc().Source.CopyTo(logo);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(Network.DataDir, "logo.png")), logo.ToArray());
+            Assert.Equal(urls, GetServerURLs(mgr));
+            Assert.Equal(nRouterRequests + 1, Network.Requests("/wcr/content").Length);
+        }
+
+        [Fact]
+        public void ARejectedRouterRequestKeepsTheDefaults()
+        {
+            Network.UseServer();
+            App.Restart(App.DEVICE.Replace("wcCID=BRARI001", "wcCID="));
+            WCR_Mgr mgr = WCR_Mgr.GetInst();
+
+            string[] urls = GetServerURLs(mgr);
+
+            Assert.Equal("http://api.finance-portal.example/dgw?imei=DEVICEMOBILE&apptype=finance&src=PARTNER01", urls[(int)SERVER_URL.GetChart]);
+            Assert.Equal("FINANCE", mgr.GetInfoString(INFO_STRING.Finance));
+            Assert.Null(mgr.GetLogoImgSrc().Source);
         }
     }
 }

@@ -1,0 +1,69 @@
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using HttpDownloader;
+using Xunit;
+
+namespace StockWidget.Tests
+{
+    public class HttpDownloaderTests
+    {
+        private HttpDownloader.HttpDownloader m_Downloader = new HttpDownloader.HttpDownloader();
+        private ConcurrentDictionary<uint, string> m_Finished = new ConcurrentDictionary<uint, string>();
+        private ConcurrentDictionary<uint, object> m_Failed = new ConcurrentDictionary<uint, object>();
+
+        public HttpDownloaderTests()
+        {
+            m_Downloader.OnDownloadFinished += (uTaskId, userData, stream) => m_Finished[uTaskId] = userData + ":" + new StreamReader(stream).ReadToEnd();
+            m_Downloader.OnDownloadFailed += (uTaskId, userData) => m_Failed[uTaskId] = userData;
+        }
+
+        [Fact]
+        public void GetsAndAPostWithHeadersPastTheWorkersAllComeBack()
+        {
+            Network.UseServer();
+            HttpRequestHeaderExt header = new HttpRequestHeaderExt { Method = "POST", ContentType = "text/xml", Headers = new WebHeaderCollection() };
+            header.Headers["X-Client-ID"] = "IMSI=TEST";
+            byte[] upload = Encoding.UTF8.GetBytes("<request><query type=\"getquotes\"><list><symbol>MSFT</symbol></list></query></request>");
+
+            for (uint i = 1; i <= 6; ++i)
+            {
+                m_Downloader.Download(i, "http://logo.braribex.example/stocks/logo.png?get=" + i, "get" + i, null, null);
+            }
+            m_Downloader.Download(7, "http://finance-gateway.example/dgw?post=downloader", "post", header, upload);
+            App.WaitFor(() => m_Finished.Count == 7);
+
+            string szLogo = File.ReadAllText(Path.Combine(Network.DataDir, "logo.png"));
+            Assert.All(Enumerable.Range(1, 6), i => Assert.Equal("get" + i + ":" + szLogo, m_Finished[(uint)i]));
+            Assert.StartsWith("post:<response>", m_Finished[7]);
+            Assert.Contains("<symbol>MSFT</symbol>", m_Finished[7]);
+            StockServer.StandInServer.Received post = Network.Requests("/dgw").Last(r => r.Url.Query == "?post=downloader");
+            Assert.Equal("POST", post.szMethod);
+            Assert.Equal("text/xml", post.szContentType);
+            Assert.Equal("IMSI=TEST", post.szClientID);
+            Assert.Empty(m_Failed);
+        }
+
+        [Fact]
+        public void AnEmptyUrlAndARefusedConnectionFail()
+        {
+            Network.UseRefusingProxy();
+            try
+            {
+                m_Downloader.Download(1, "", "empty", null, null);
+                Assert.Equal("empty", m_Failed[1]);
+
+                m_Downloader.Download(2, "http://finance-gateway.example/dgw", "refused", null, null);
+                App.WaitFor(() => m_Failed.ContainsKey(2));
+                Assert.Equal("refused", m_Failed[2]);
+                Assert.Empty(m_Finished);
+            }
+            finally
+            {
+                Network.UseServer();
+            }
+        }
+    }
+}
