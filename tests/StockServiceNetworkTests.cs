@@ -19,9 +19,9 @@ namespace StockWidget.Tests
         private ConcurrentQueue<UPDATEERRMSG> m_Errors = new ConcurrentQueue<UPDATEERRMSG>();
 
         // a new start of the app, with its events recorded
-        private void Start(bool bClearStore = true)
+        private void Start(string szDevice = null, bool bClearStore = true)
         {
-            App.Restart(null, bClearStore);
+            App.Restart(szDevice, bClearStore);
             m_Events = new ConcurrentQueue<string>();
             m_Service = StockService.GetInstance();
             m_Service.OnSymbolSearchResult += (szKeyword, symbols) => m_SearchResults.Add(symbols ?? new ISymbolInfo[0]);
@@ -64,6 +64,11 @@ namespace StockWidget.Tests
             ISymbolInfo[] found = Search("inc");
             Assert.Equal(new[] { "AMZN", "GOOG", "AAPL" }, found.Select(s => s.Symbol));
             Assert.Equal("Alphabet Inc.", found[1].Name);
+            App.WaitFor(() => found.All(s => s.Price != null));
+            string[] closes = Network.Closes("GOOG");
+            Assert.Equal(closes[closes.Length - 1], found[1].Price);
+            double dbChange = Double.Parse(closes[closes.Length - 1], CultureInfo.InvariantCulture) - Double.Parse(closes[closes.Length - 2], CultureInfo.InvariantCulture);
+            Assert.Equal(dbChange.ToString("+0.00;-0.00", CultureInfo.InvariantCulture), found[1].Change);
             ISymbolInfo symbol = m_Service.ConvertSearchResultToSymbol(new SymbolSearchResult(found[1].Symbol, found[1].Name, found[1].Link));
             Assert.Equal(new[] { "GOOG", "Alphabet Inc.", found[1].Link }, new[] { symbol.Symbol, symbol.Name, symbol.Link });
 
@@ -79,7 +84,8 @@ namespace StockWidget.Tests
         public void RefreshAllUpdatesSavesAndReadsBackTheQuotes()
         {
             Network.UseServer();
-            Start();
+            Start(App.DEVICE);
+            int nGatewayRequests = Network.Requests("/dgw").Length;
 
             m_Service.RefreshAll();
             WaitForEvent("quotes");
@@ -94,8 +100,10 @@ namespace StockWidget.Tests
             Assert.Equal("24500100", msft.Volume);
             Assert.Equal(new[] { "refresh True", "refresh False" }, m_Events.Where(e => e.StartsWith("refresh")).Take(2));
             Assert.Empty(m_Errors);
+            string[] hosts = Network.Requests("/dgw").Skip(nGatewayRequests).Select(r => r.Url.Host).ToArray();
+            Assert.Equal(new[] { "chart.wcr-gateway.example", "quotes.wcr-gateway.example" }, hosts.OrderBy(h => h));
 
-            Start(false);
+            Start(null, false);
             Assert.Equal(closes[closes.Length - 1], Symbol("MSFT").Price);
             Assert.Equal(msft.ChangePercent, Symbol("MSFT").ChangePercent);
         }
@@ -120,7 +128,7 @@ namespace StockWidget.Tests
             Assert.Equal(week.Max(), chart.High);
             Assert.Equal(week.Min(), chart.Low);
 
-            Start(false);
+            Start(null, false);
             m_Service.SetCurrentSymbol(Symbol("MSFT"));
             m_Service.OnLoaded();
             WaitForEvent("loading False");
@@ -146,7 +154,7 @@ namespace StockWidget.Tests
             Assert.Equal(ADDRESULT.ADD_STOCKEXIST, m_Service.AddSymbol(m_Service.ConvertSearchResultToSymbol(new SymbolSearchResult("INTC", "Intel", null))));
             Assert.Equal(Network.Closes("INTC").Last(), intel.Price);
 
-            Start(false);
+            Start(null, false);
             Assert.Equal(new[] { "2498.TW", "^DJI", "^IXIC", "^FTSE", "MSFT", "AMZN", "INTC" }, m_Service.Symbols.Select(s => s.Symbol));
         }
 

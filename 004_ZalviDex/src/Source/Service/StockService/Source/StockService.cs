@@ -1798,7 +1798,7 @@ namespace ZalviDex
                 s_SearchParam._szKeyword = _szKeyword;
                 s_SearchParam._nMaxCount = _nMaxCount;
             }
-            this.TriggerSearchSymbols("http://finance-gateway.example/dgw?imei=HTCMOBILE&apptype=finance&src=BRARIBEX01");
+            m_Mgr.AsyncGetStockServerURL(SERVER_URL.GetSymbol, WCRSymbolUrlCallback);
             return true;
         }
 
@@ -1876,6 +1876,7 @@ namespace ZalviDex
             if (listInfo != null && listInfo.Count > 0)
             {
                 m_SearchSymbols = listInfo.ToArray();
+                this.CreateUpdateSearchQuotesTask();
             }
             else
             {
@@ -2314,7 +2315,7 @@ namespace ZalviDex
             {
                 m_ChartParameter.Enqueue(param);
             }
-            this.TriggerUpdateChart("http://finance-gateway.example/dgw?imei=HTCMOBILE&apptype=finance&src=BRARIBEX01");
+            m_Mgr.AsyncGetStockServerURL(SERVER_URL.GetChart, WCRChartUrlCallback);
             return true;
         }
 
@@ -2864,7 +2865,7 @@ namespace ZalviDex
             {
                 m_QuotesParameter.Enqueue(bShowErr);
             }
-            this.TriggerUpdateQuotes("http://finance-gateway.example/dgw?imei=HTCMOBILE&apptype=finance&src=BRARIBEX01");
+            m_Mgr.AsyncGetStockServerURL(SERVER_URL.GetQuotes, WCRQuotesUrlCallback);
             return true;
         }
 
