@@ -15,11 +15,12 @@ namespace Example
             ManualResetEvent quotes = new ManualResetEvent(false);
             ManualResetEvent chart = new ManualResetEvent(false);
             ISymbolInfo[] found = null;
+            ISymbolInfo charted = null;
 
             IStockService service = StockService.GetInstance();
             service.OnSymbolSearchResult += (szWord, symbols) => { found = symbols; Console.WriteLine("search '{0}': {1} found", szWord, symbols == null ? 0 : symbols.Length); searched.Set(); };
             service.OnQuotesChanged += () => { Console.WriteLine("quotes changed"); quotes.Set(); };
-            service.OnChartChanged += (symbol, nIndex) => { Console.WriteLine("chart changed: {0} {1}", symbol.Symbol, (CHARTINDEX)nIndex); chart.Set(); };
+            service.OnChartChanged += (symbol, nIndex) => { charted = symbol; Console.WriteLine("chart changed: {0} {1}", symbol.Symbol, (CHARTINDEX)nIndex); chart.Set(); };
             service.OnRefreshStatusChanged += (bRefresh) => Console.WriteLine("refreshing: {0}", bRefresh);
             service.OnLoadingStatusChanged += (bLoading) => Console.WriteLine("loading: {0}", bLoading);
             service.OnUpdateFailed += (err) => Console.WriteLine("update failed: {0}", err);
@@ -43,11 +44,14 @@ namespace Example
             {
                 Console.WriteLine("{0,-8} {1,-30} {2,10} {3,8} {4,8} vol {5}", symbol.Symbol, symbol.Name, symbol.Price, symbol.Change, symbol.ChangePercent, symbol.Volume);
             }
-            ISymbolInfo active = Array.Find(service.Symbols, s => s.GetChart(service.ActiveChartIndex) != null && s.GetChart(service.ActiveChartIndex).Points.Count > 0);
-            if (active != null)
+            if (charted != null)
             {
-                IChartInfo info = active.GetChart(service.ActiveChartIndex);
-                Console.WriteLine("chart {0} {1}: {2} points, open {3}, high {4}, low {5}", active.Symbol, service.ActiveChartIndex, info.Points.Count, info.Open, info.High, info.Low);
+                IChartInfo info = charted.GetChart(service.ActiveChartIndex);
+                Console.WriteLine("chart {0} {1}: {2} points, open {3}, high {4}, low {5}", charted.Symbol, service.ActiveChartIndex, info.Points.Count, info.Open, info.High, info.Low);
+                foreach (ChartPoint point in info.Points)
+                {
+                    Console.WriteLine("  {0:u} {1}", DateTimeOffset.FromUnixTimeMilliseconds(point.TimeStamp), point.Price);
+                }
             }
 
             WCR_Mgr mgr = WCR_Mgr.GetInst();
