@@ -75,6 +75,57 @@ namespace StockWidget.Tests
         }
 
         [Fact]
+        public void EachServerURLCallbackIsCalledOnceWhenThreadsAskAtOnce()
+        {
+            // checked today, so WCR_Mgr answers each caller at once on its own thread
+            App.Restart(App.DEVICE);
+            WCR_DB.GetInst().SaveDateTimeToDB(DateTime.Now, "WCR_DATETIME_CHECKTIME");
+            App.Restart(App.DEVICE, false);
+            WCR_Mgr mgr = WCR_Mgr.GetInst();
+            int[] calls = new int[8 * 2000];
+            Exception failure = null;
+            ManualResetEvent start = new ManualResetEvent(false);
+            Thread[] threads = new Thread[8];
+            for (int t = 0; t < threads.Length; ++t)
+            {
+                int nFirst = t * 2000;
+                threads[t] = new Thread(() =>
+                {
+                    start.WaitOne();
+                    try
+                    {
+                        for (int n = nFirst; n < nFirst + 2000; ++n)
+                        {
+                            int nCall = n;
+                            mgr.AsyncGetStockServerURL((SERVER_URL)(n % 3), (sender, e) =>
+                            {
+                                // a callback does work, as StockService's start a download
+                                Interlocked.Increment(ref calls[nCall]);
+                                Thread.Yield();
+                            });
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        failure = ex;
+                    }
+                });
+            }
+            foreach (Thread thread in threads)
+            {
+                thread.Start();
+            }
+            start.Set();
+            foreach (Thread thread in threads)
+            {
+                thread.Join();
+            }
+
+            Assert.Null(failure);
+            Assert.All(calls, nCalls => Assert.Equal(1, nCalls));
+        }
+
+        [Fact]
         public void ARejectedRouterRequestKeepsTheDefaults()
         {
             Network.UseServer();

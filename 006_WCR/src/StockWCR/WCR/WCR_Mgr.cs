@@ -64,6 +64,7 @@ namespace StockWCR
         List<EventHandler> m_GetQuotesURLAvailableCallback = new List<EventHandler>();
         List<EventHandler> m_GetChartURLAvailableCallback = new List<EventHandler>();
         List<EventHandler> m_GetSymbolURLAvailableCallback = new List<EventHandler>();
+        private object m_objCallbackLock = new object();
 
         private string m_GetQuotesURL;
         private string m_GetChartURL;
@@ -188,46 +189,52 @@ namespace StockWCR
 
         private void RegisterServerURLCallback( SERVER_URL UrlType, EventHandler URLAvailableCallback )
         {
-            switch (UrlType)
+            lock (m_objCallbackLock)
             {
-                case SERVER_URL.GetQuotes:
-                    m_GetQuotesURLAvailableCallback.Add(URLAvailableCallback);
-                    break;
-                case SERVER_URL.GetChart:
-                    m_GetChartURLAvailableCallback.Add(URLAvailableCallback);
-                    break;
-                case SERVER_URL.GetSymbol:
-                    m_GetSymbolURLAvailableCallback.Add(URLAvailableCallback);
-                    break;
+                switch (UrlType)
+                {
+                    case SERVER_URL.GetQuotes:
+                        m_GetQuotesURLAvailableCallback.Add(URLAvailableCallback);
+                        break;
+                    case SERVER_URL.GetChart:
+                        m_GetChartURLAvailableCallback.Add(URLAvailableCallback);
+                        break;
+                    case SERVER_URL.GetSymbol:
+                        m_GetSymbolURLAvailableCallback.Add(URLAvailableCallback);
+                        break;
+                }
             }
         }
         private void ResponseServerURL()
         {
-            WCRServerURLAvailableEventArgs CallbackValueForGetQuotes = new WCRServerURLAvailableEventArgs();
-            CallbackValueForGetQuotes.UrlType = SERVER_URL.GetQuotes;
-            CallbackValueForGetQuotes.szServerURL = m_GetQuotesURL;
-            while (m_GetQuotesURLAvailableCallback.Count > 0)
+            lock (m_objCallbackLock)
             {
-                m_GetQuotesURLAvailableCallback[0]( this, CallbackValueForGetQuotes );
-                m_GetQuotesURLAvailableCallback.Remove( m_GetQuotesURLAvailableCallback[0] );
-            }
+                WCRServerURLAvailableEventArgs CallbackValueForGetQuotes = new WCRServerURLAvailableEventArgs();
+                CallbackValueForGetQuotes.UrlType = SERVER_URL.GetQuotes;
+                CallbackValueForGetQuotes.szServerURL = m_GetQuotesURL;
+                while (m_GetQuotesURLAvailableCallback.Count > 0)
+                {
+                    m_GetQuotesURLAvailableCallback[0]( this, CallbackValueForGetQuotes );
+                    m_GetQuotesURLAvailableCallback.Remove( m_GetQuotesURLAvailableCallback[0] );
+                }
 
-            WCRServerURLAvailableEventArgs CallbackValueForGetChart = new WCRServerURLAvailableEventArgs();
-            CallbackValueForGetChart.UrlType = SERVER_URL.GetChart;
-            CallbackValueForGetChart.szServerURL = m_GetChartURL;
-            while (m_GetChartURLAvailableCallback.Count > 0)
-            {
-                m_GetChartURLAvailableCallback[0]( this, CallbackValueForGetChart );
-                m_GetChartURLAvailableCallback.Remove( m_GetChartURLAvailableCallback[0] );
-            }
+                WCRServerURLAvailableEventArgs CallbackValueForGetChart = new WCRServerURLAvailableEventArgs();
+                CallbackValueForGetChart.UrlType = SERVER_URL.GetChart;
+                CallbackValueForGetChart.szServerURL = m_GetChartURL;
+                while (m_GetChartURLAvailableCallback.Count > 0)
+                {
+                    m_GetChartURLAvailableCallback[0]( this, CallbackValueForGetChart );
+                    m_GetChartURLAvailableCallback.Remove( m_GetChartURLAvailableCallback[0] );
+                }
 
-            WCRServerURLAvailableEventArgs CallbackValueForGetSymbol = new WCRServerURLAvailableEventArgs();
-            CallbackValueForGetSymbol.UrlType = SERVER_URL.GetSymbol;
-            CallbackValueForGetSymbol.szServerURL = m_GetSymbolURL;
-            while (m_GetSymbolURLAvailableCallback.Count > 0)
-            {
-                m_GetSymbolURLAvailableCallback[0]( this, CallbackValueForGetSymbol );
-                m_GetSymbolURLAvailableCallback.Remove( m_GetSymbolURLAvailableCallback[0] );
+                WCRServerURLAvailableEventArgs CallbackValueForGetSymbol = new WCRServerURLAvailableEventArgs();
+                CallbackValueForGetSymbol.UrlType = SERVER_URL.GetSymbol;
+                CallbackValueForGetSymbol.szServerURL = m_GetSymbolURL;
+                while (m_GetSymbolURLAvailableCallback.Count > 0)
+                {
+                    m_GetSymbolURLAvailableCallback[0]( this, CallbackValueForGetSymbol );
+                    m_GetSymbolURLAvailableCallback.Remove( m_GetSymbolURLAvailableCallback[0] );
+                }
             }
         }
 
