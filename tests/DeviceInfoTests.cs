@@ -21,6 +21,7 @@ namespace StockWidget.Tests
             Assert.Equal("MSM7201A-1", sysInfo.wcCPUType);
             Assert.Equal(273u, sysInfo.wRAMSize);
             Assert.Equal("2.10.401.1", sysInfo.wcROMVersion);
+            Assert.Equal("2.10.401.1", new BRARIBEXDeviceInfo("Stocks").GetRomVersion());
         }
 
         [Fact]

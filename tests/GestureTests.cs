@@ -47,8 +47,11 @@ namespace StockWidget.Tests
             Touch(new Point(200, 400), new Point(1.3, 1.3), false, new Point(0, 0));
             Touch(new Point(200, 400), new Point(1.1, 0.9), false, new Point(0, 0));
             Touch(new Point(200, 400), new Point(0.5, 0.5), true, new Point(0, 0));
+            // scaled along one axis only
+            Touch(new Point(200, 400), new Point(1, 0.7), false, new Point(0, 0));
+            Touch(new Point(200, 400), new Point(1.3, 1), false, new Point(0, 0));
 
-            Assert.Equal(new[] { "Pinch", "RevPinch" }, m_Events);
+            Assert.Equal(new[] { "Pinch", "RevPinch", "Pinch", "RevPinch" }, m_Events);
         }
 
         [Theory]

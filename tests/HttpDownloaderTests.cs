@@ -1,7 +1,10 @@
+using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Text;
 using HttpDownloader;
 using Xunit;
@@ -44,6 +47,53 @@ namespace StockWidget.Tests
             Assert.Equal("text/xml", post.szContentType);
             Assert.Equal("IMSI=TEST", post.szClientID);
             Assert.Empty(m_Failed);
+        }
+
+        [Fact]
+        public void RequestsThatFailBeforeTheyAreSentLetTheQueueMoveOn()
+        {
+            // a proxy that takes connections and never answers holds the three workers
+            TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port);
+            try
+            {
+                for (uint i = 1; i <= 6; ++i)
+                {
+                    m_Downloader.Download(i, i <= 3 ? "http://logo.braribex.example/stocks/logo.png" : "no url", "held" + i, null, null);
+                }
+                m_Downloader.Download(7, "http://logo.braribex.example/stocks/logo.png", "queued", null, null);
+                Assert.Empty(m_Failed);
+
+                Network.UseServer();
+                silent.Stop();
+                App.WaitFor(() => m_Finished.ContainsKey(7));
+                Assert.Equal(6, m_Failed.Count);
+            }
+            finally
+            {
+                silent.Stop();
+                Network.UseServer();
+            }
+        }
+
+        [Fact]
+        public void AnErrorAnswerFailsAndClosesItsConnection()
+        {
+            Network.UseServer();
+            HttpRequestHeaderExt header = new HttpRequestHeaderExt { Method = "POST", ContentType = "text/xml" };
+            int nPort = ((WebProxy)WebRequest.DefaultWebProxy).Address.Port;
+            Func<int> closedByServer = () => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Count(c => c.RemoteEndPoint.Port == nPort && c.State == TcpState.CloseWait);
+            int nBefore = closedByServer();
+
+            for (uint i = 1; i <= 3; ++i)
+            {
+                m_Downloader.Download(i, "http://finance-gateway.example/dgw", "bad", header, Encoding.UTF8.GetBytes("<request"));
+            }
+            App.WaitFor(() => m_Failed.Count == 3);
+
+            Assert.True(closedByServer() <= nBefore);
+            Assert.Empty(m_Finished);
         }
 
         [Fact]

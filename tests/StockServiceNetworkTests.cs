@@ -159,6 +159,20 @@ namespace StockWidget.Tests
         }
 
         [Fact]
+        public void ATickerWithAnAmpersandLeavesTheOtherQuotesUpdated()
+        {
+            Network.UseServer();
+            Start();
+            m_Service.ResetSymbols(new[] { "AT&T", "MSFT" }.Select(s => m_Service.ConvertSearchResultToSymbol(new SymbolSearchResult(s, s, null))).ToArray());
+
+            m_Service.RefreshAll();
+            WaitForEvent("quotes");
+            WaitForRefreshEnd();
+
+            Assert.Equal(Network.Closes("MSFT").Last(), Symbol("MSFT").Price);
+        }
+
+        [Fact]
         public void TheChartOfAnUnknownSymbolFails()
         {
             Network.UseServer();

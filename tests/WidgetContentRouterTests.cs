@@ -33,6 +33,13 @@ namespace StockWidget.Tests
                 Assert.True(answers.TryTake(out szAnswer, 20000));
                 Assert.Equal("", szAnswer);
 
+                // two requests at once each get their own answer
+                router.RequestMessage(new RequestMessage { URL = req.URL, Mid = "PD7220000", Sku = "401", Cid = "BRARI001" });
+                router.RequestMessage(req);
+                string szOther = null;
+                Assert.True(answers.TryTake(out szAnswer, 20000) && answers.TryTake(out szOther, 20000));
+                Assert.Equal(new[] { "", File.ReadAllText(Path.Combine(Network.DataDir, "wcr.json")) }, new[] { szAnswer, szOther }.OrderBy(s => s.Length));
+
                 req.URL = null;
                 router.RequestMessage(req);
                 Assert.True(answers.TryTake(out szAnswer, 0));

@@ -61,20 +61,29 @@ namespace WidgetContentRouter
         {
             try
             {
-                HttpWebResponse response = (HttpWebResponse)m_HttpWebRequest.EndGetResponse(asynchronousResult);
-                StreamReader reader = new StreamReader(response.GetResponseStream());
-                String strReturn = reader.ReadToEnd();
-                WCRDownload(strReturn);
-                reader.Close();
-                response.Close();
+                HttpWebRequest httpWebRequest = (HttpWebRequest)asynchronousResult.AsyncState;
+                using (HttpWebResponse response = (HttpWebResponse)httpWebRequest.EndGetResponse(asynchronousResult))
+                using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+                {
+                    String strReturn = reader.ReadToEnd();
+                    WCRDownload(strReturn);
+                }
             }
-            catch (WebException)
+            catch (WebException wex)
+            {
+                if (wex.Response != null)
+                {
+                    wex.Response.Close();
+                }
+                WCRDownload(string.Empty);
+            }
+            catch (IOException)
             {
                 WCRDownload(string.Empty);
             }
         }
 
-        private void GetStreamCallback(IAsyncResult asynchronousResult)
+        private void GetStreamCallback(IAsyncResult asynchronousResult, HttpWebRequest httpWebRequest)
         {
             RequestMessage req = (RequestMessage)asynchronousResult.AsyncState;
             String strRequest = "mid=" + req.Mid + "&sku=" + req.Sku + "&cid=" + req.Cid;
@@ -83,13 +92,19 @@ namespace WidgetContentRouter
             }
             UTF8Encoding utf8 = new UTF8Encoding();
             byte[] bytesDOWNLOAD_PACKAGE  = utf8.GetBytes(strRequest);
-            Stream stream = m_HttpWebRequest.EndGetRequestStream(asynchronousResult);
-            stream.Write(bytesDOWNLOAD_PACKAGE, 0, bytesDOWNLOAD_PACKAGE.Length);
-            stream.Close();
-            m_HttpWebRequest.BeginGetResponse(new AsyncCallback(ResponseCallback), req);
+            try
+            {
+                Stream stream = httpWebRequest.EndGetRequestStream(asynchronousResult);
+                stream.Write(bytesDOWNLOAD_PACKAGE, 0, bytesDOWNLOAD_PACKAGE.Length);
+                stream.Close();
+                httpWebRequest.BeginGetResponse(new AsyncCallback(ResponseCallback), httpWebRequest);
+            }
+            catch (WebException)
+            {
+                WCRDownload(string.Empty);
+            }
         }
         
-        private HttpWebRequest m_HttpWebRequest;
 
         public void RequestMessage(IRequestMessage request)
         {
@@ -100,11 +115,11 @@ namespace WidgetContentRouter
                 return;
             }
 
-            m_HttpWebRequest = (HttpWebRequest)WebRequest.Create(req.URL);
-            m_HttpWebRequest.Method = "POST";
-            m_HttpWebRequest.ContentType = "application/x-www-form-urlencoded";
-            m_HttpWebRequest.Headers["X-Client-ID"] = "IMSI=TEST";
-            m_HttpWebRequest.BeginGetRequestStream(new AsyncCallback(GetStreamCallback), req);
+            HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(req.URL);
+            httpWebRequest.Method = "POST";
+            httpWebRequest.ContentType = "application/x-www-form-urlencoded";
+            httpWebRequest.Headers["X-Client-ID"] = "IMSI=TEST";
+            httpWebRequest.BeginGetRequestStream(asynchronousResult => GetStreamCallback(asynchronousResult, httpWebRequest), req);
         }
     }
 }

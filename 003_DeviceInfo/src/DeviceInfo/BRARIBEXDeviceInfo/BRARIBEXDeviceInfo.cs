@@ -68,9 +68,9 @@ namespace BRARIBEX.DeviceInfo
         public const string REG_SUBKEY_ROMVER = "System\\Platform\\DeviceTargetingInfo";
         public const string REG_ROMVERSION = "ROMVersion";
         static SYSINFO m_sInfo;
-        BRARIBEXRegistry m_BRARIBEXReg = null;
+        static BRARIBEXRegistry m_BRARIBEXReg = null;
 
-        IGetInfoInterface m_GetInfoInterface = null;
+        static IGetInfoInterface m_GetInfoInterface = null;
 
         public BRARIBEXDeviceInfo(string strAppName)
         {

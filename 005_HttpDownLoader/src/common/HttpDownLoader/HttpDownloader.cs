@@ -93,6 +93,7 @@ namespace HttpDownloader
                 RemoveRequest(requestState);
                 if (OnDownloadFailed != null)
                     OnDownloadFailed(requestState.m_uTaskId, requestState.m_UserData); 
+                ProcessList();
                 return; 
             }            
 
@@ -128,6 +129,7 @@ namespace HttpDownloader
                     RemoveRequest(requestState);
                     if (OnDownloadFailed != null)
                         OnDownloadFailed(requestState.m_uTaskId, requestState.m_UserData);                    
+                    ProcessList();
                 }
                 catch (Exception ex)
                 {
@@ -135,6 +137,7 @@ namespace HttpDownloader
                     RemoveRequest(requestState);
                     if (OnDownloadFailed != null)
                         OnDownloadFailed(requestState.m_uTaskId, requestState.m_UserData);                    
+                    ProcessList();
                 }
             }
             else
@@ -150,6 +153,7 @@ namespace HttpDownloader
                     RemoveRequest(requestState);
                     if (OnDownloadFailed != null)
                         OnDownloadFailed(requestState.m_uTaskId, requestState.m_UserData);                    
+                    ProcessList();
                 }
                 catch (Exception ex)
                 {
@@ -157,6 +161,7 @@ namespace HttpDownloader
                     RemoveRequest(requestState);
                     if (OnDownloadFailed != null)
                         OnDownloadFailed(requestState.m_uTaskId, requestState.m_UserData);                    
+                    ProcessList();
                 }
             }
         }
@@ -168,7 +173,7 @@ namespace HttpDownloader
                 lock (m_RequestList)
                 {
                     logger.Info("ProcessList() workers: {0}, tasks: {1}", nWorkerCount, m_RequestList.Count); 
-                    if (nWorkerCount <= MAX_WORKERS)
+                    if (nWorkerCount < MAX_WORKERS)
                     {
                         for (int i = 0; i < m_RequestList.Count; i++)
                         {
@@ -295,6 +300,7 @@ namespace HttpDownloader
             #endregion
 
             RequestState requestState = (RequestState)asynchronousResult.AsyncState;
+            bool bFinished = false;
             try
             {
                 WebRequest contextRequest = requestState.m_Request;
@@ -306,6 +312,7 @@ namespace HttpDownloader
                     //传输成功，删除
                     RemoveRequest(requestState);
 
+                    bFinished = true;
                     if (OnDownloadFinished != null)
                         OnDownloadFinished(requestState.m_uTaskId, requestState.m_UserData, responseStream);
                 }
@@ -319,10 +326,14 @@ namespace HttpDownloader
             catch (WebException wex)
             {
                 logger.Error("RespCallback() EndGetResponse, web exception raised: {0}, status: {1}, stack trace: {2}", wex.Message, wex.Status, wex.StackTrace); 
+                if (wex.Response != null)
+                {
+                    wex.Response.Close();
+                }
 
                 // 传输过程出错，删除，返回
                 RemoveRequest(requestState);
-                if (OnDownloadFailed != null)
+                if (OnDownloadFailed != null && !bFinished)
                     OnDownloadFailed(requestState.m_uTaskId, requestState.m_UserData);
                 lock (objWorkerCountLock)
                 {
@@ -336,7 +347,7 @@ namespace HttpDownloader
                 
                 // 传输过程出错，删除，返回
                 RemoveRequest(requestState);
-                if (OnDownloadFailed != null)
+                if (OnDownloadFailed != null && !bFinished)
                     OnDownloadFailed(requestState.m_uTaskId, requestState.m_UserData);
 
                 lock (objWorkerCountLock)
@@ -351,7 +362,7 @@ namespace HttpDownloader
                 
                 // 传输过程出错，删除，返回
                 RemoveRequest(requestState);
-                if (OnDownloadFailed != null)
+                if (OnDownloadFailed != null && !bFinished)
                     OnDownloadFailed(requestState.m_uTaskId, requestState.m_UserData);                
 
                 lock (objWorkerCountLock)

@@ -339,7 +339,7 @@ namespace BRARIBEX.Events.Gesture
 
             PinchMode pm = PinchMode.NONE;
 
-            if (Math.Abs (1 - ptScale.Y) > Math.Abs(1 - ptScale.X)) {
+            if (Math.Abs (1 - ptScale.Y) < Math.Abs(1 - ptScale.X)) {
                 if (ptScale.X > (1 + dbThreshold)) {
                     pm = PinchMode.PINCH_OUT;
                 } else if (ptScale.X < (1 - dbThreshold) && ptScale.X > 0) {

@@ -2029,7 +2029,7 @@ namespace ZalviDex
             strPost.Append("<list>\n");
             foreach (SymbolInfo symbol in m_SearchSymbols)
             {
-                strPost.Append("<symbol>" + symbol.Symbol + "</symbol>\n");
+                strPost.Append("<symbol>" + symbol.Symbol.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;") + "</symbol>\n");
             }
             strPost.Append("</list></query></request>\n");
 
@@ -2282,7 +2282,7 @@ namespace ZalviDex
             strPost.Append("app=\"BRARIBEXFinanceWidget\" appver=\"0.1.0\"\n");
             strPost.Append("api=\"finance\" apiver=\"1.0.1\" acknotification=\"0000\">\n");
             strPost.Append("<query id=\"1\" timestamp=\"0\" type=\"getchart\">\n");
-            strPost.Append("<symbol>" + symbol.Symbol + "</symbol>\n");
+            strPost.Append("<symbol>" + symbol.Symbol.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;") + "</symbol>\n");
             strPost.Append("<range>" + szRange[(int)eChartIndex] + "</range>\n");
             strPost.Append("</query>\n");
             strPost.Append("</request>\n");
@@ -2709,6 +2709,7 @@ namespace ZalviDex
                 if (newPoint.TimeStamp == 0 || newPoint.Price == 0)
                 {
                     m_logger.Error("ParseChartXML() invalid chart point, Price: {0}, TimeStamp: {1}:", newPoint.Price, newPoint.TimeStamp);
+                    continue;
                 }
 
                 if (newChart.MarketCloseTime > 0)
@@ -2822,7 +2823,7 @@ namespace ZalviDex
             strPost.Append("<list>\n");
             foreach (SymbolInfo symbol in m_Symbols)
             {
-                strPost.Append("<symbol>" + symbol.Symbol + "</symbol>\n");
+                strPost.Append("<symbol>" + symbol.Symbol.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;") + "</symbol>\n");
             }
             strPost.Append("</list></query></request>\n");
             UTF8Encoding encoding = new UTF8Encoding();
