@@ -105,7 +105,6 @@ namespace WidgetContentRouter
             }
         }
         
-
         public void RequestMessage(IRequestMessage request)
         {
             RequestMessage req = (RequestMessage)request;
