@@ -887,7 +887,7 @@ namespace ZalviDex
         {
             m_logger = new BRARIBEXLog("StockService");
             m_logger.m_bEnableTID = true;
-            m_logger.m_nSeverity = 1;
+            m_logger.m_nSeverity = BRARIBEXLog.SEVERITY_INFO;
 
             m_ISStore = IsolatedStorageFile.GetUserStoreForApplication();
             m_ISSetting = IsolatedStorageSettings.ApplicationSettings;

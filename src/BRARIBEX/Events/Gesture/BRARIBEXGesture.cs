@@ -55,7 +55,7 @@ namespace BRARIBEX.Events.Gesture
             page.ManipulationDelta += new EventHandler<ManipulationDeltaEventArgs>(CustomEvent_ManipulationDelta);
             page.ManipulationCompleted += new EventHandler<ManipulationCompletedEventArgs>(CustomEvent_ManipulationCompleted);
 
-            m_log = new BRARIBEXLog("BRARIBEXGesture", 1);
+            m_log = new BRARIBEXLog("BRARIBEXGesture", BRARIBEXLog.SEVERITY_INFO);
             Assembly assem = Assembly.GetExecutingAssembly();
             m_log.Reg(assem.FullName);
 
