@@ -1577,7 +1577,7 @@ namespace ZalviDex
         {
             get
             {
-                return (ISymbolInfo[])m_Symbols;
+                return m_Symbols;
             }
         }
 
@@ -1953,15 +1953,15 @@ namespace ZalviDex
                 {
                     if (xeEntry.Name.ToString() == "name")
                     {
-                        infoSymbol.Name = xeEntry.Value.ToString();
+                        infoSymbol.Name = xeEntry.Value;
                     }
                     if (xeEntry.Name.ToString() == "symbol")
                     {
-                        infoSymbol.Symbol = xeEntry.Value.ToString();
+                        infoSymbol.Symbol = xeEntry.Value;
                     }
                     if (xeEntry.Name.ToString() == "link")
                     {
-                        infoSymbol.Link = xeEntry.Value.ToString();
+                        infoSymbol.Link = xeEntry.Value;
                     }
 
                 }
@@ -2136,7 +2136,7 @@ namespace ZalviDex
                 }
                 else
                 {
-                    string szSymbol = xeEntry.Value.ToString();
+                    string szSymbol = xeEntry.Value;
 
                     for (int i = 0; i < m_SearchSymbols.Length; ++i)
                     {
@@ -2156,31 +2156,31 @@ namespace ZalviDex
                     xeEntry = xeQuote.Element("name");
                     if (xeEntry != null)
                     {
-                        targetSymbol.Name = xeEntry.Value.ToString();
+                        targetSymbol.Name = xeEntry.Value;
                     }
 
                     xeEntry = xeQuote.Element("price");
                     if (xeEntry != null)
                     {
-                        targetSymbol.Price = xeEntry.Value.ToString();
+                        targetSymbol.Price = xeEntry.Value;
                     }
 
                     xeEntry = xeQuote.Element("change");
                     if (xeEntry != null)
                     {
-                        targetSymbol.Change = xeEntry.Value.ToString();
+                        targetSymbol.Change = xeEntry.Value;
                     }
 
                     xeEntry = xeQuote.Element("changepercent");
                     if (xeEntry != null)
                     {
-                        targetSymbol.ChangePercent = xeEntry.Value.ToString();
+                        targetSymbol.ChangePercent = xeEntry.Value;
                     }
 
                     xeEntry = xeQuote.Element("link");
                     if (xeEntry != null)
                     {
-                        targetSymbol.Link = xeEntry.Value.ToString();
+                        targetSymbol.Link = xeEntry.Value;
                     }
 
                     targetSymbol.IsQuoteXMLParsing = false;
@@ -2365,7 +2365,7 @@ namespace ZalviDex
                             m_logger.Info("   load chart file {0}.", sFilename);
 
                             XDocument xmlChart = null;
-                            using (Stream stream = (IsolatedStorageFileStream)m_ISStore.OpenFile(sFilename, FileMode.Open, FileAccess.Read))
+                            using (Stream stream = m_ISStore.OpenFile(sFilename, FileMode.Open, FileAccess.Read))
                             {
                                 xmlChart = XDocument.Load(stream);
                             }
@@ -2434,7 +2434,7 @@ namespace ZalviDex
                             {
                                 m_logger.Info("   load chart file {0}.", sFilename);
                                 XDocument xmlChart = null;
-                                using (Stream stream = (IsolatedStorageFileStream)m_ISStore.OpenFile(sFilename, FileMode.Open, FileAccess.Read))
+                                using (Stream stream = m_ISStore.OpenFile(sFilename, FileMode.Open, FileAccess.Read))
                                 {
                                     xmlChart = XDocument.Load(stream);
                                 }
@@ -2568,7 +2568,7 @@ namespace ZalviDex
                             m_ISStore.DeleteFile(strFilename);
                         }
 
-                        using (Stream stream = (IsolatedStorageFileStream)m_ISStore.OpenFile(strFilename, FileMode.CreateNew, FileAccess.Write))
+                        using (Stream stream = m_ISStore.OpenFile(strFilename, FileMode.CreateNew, FileAccess.Write))
                         {
                             using (XmlWriter writer = XmlWriter.Create(stream))
                             {
@@ -2892,7 +2892,7 @@ namespace ZalviDex
                     {
                         if (m_ISStore.FileExists(ALL_QUOTES_FILE))
                         {
-                            using (Stream stream = (IsolatedStorageFileStream)m_ISStore.OpenFile(ALL_QUOTES_FILE, FileMode.Open, FileAccess.Read))
+                            using (Stream stream = m_ISStore.OpenFile(ALL_QUOTES_FILE, FileMode.Open, FileAccess.Read))
                             {
                                 xmlQuotes = XDocument.Load(stream);
                             }
@@ -2986,7 +2986,7 @@ namespace ZalviDex
                         {
                             m_ISStore.DeleteFile(ALL_QUOTES_FILE);
                         }
-                        using (Stream stream = (IsolatedStorageFileStream)m_ISStore.OpenFile(ALL_QUOTES_FILE, FileMode.CreateNew, FileAccess.Write))
+                        using (Stream stream = m_ISStore.OpenFile(ALL_QUOTES_FILE, FileMode.CreateNew, FileAccess.Write))
                         {
                             using (XmlWriter writer = XmlWriter.Create(stream))
                             {
@@ -3098,7 +3098,7 @@ namespace ZalviDex
                 }
                 else
                 {
-                    string szSymbol = xeEntry.Value.ToString();
+                    string szSymbol = xeEntry.Value;
 
                     for (int i = 0; i < m_Symbols.Length; ++i)
                     {
@@ -3118,54 +3118,54 @@ namespace ZalviDex
                     xeEntry = xeQuote.Element("name");
                     if (xeEntry != null)
                     {
-                        targetSymbol.Name = xeEntry.Value.ToString();
+                        targetSymbol.Name = xeEntry.Value;
                     }
                     xeEntry = xeQuote.Element("price");
                     if (xeEntry != null)
                     {
-                        targetSymbol.Price = xeEntry.Value.ToString();
+                        targetSymbol.Price = xeEntry.Value;
                     }
 
                     xeEntry = xeQuote.Element("change");
                     if (xeEntry != null)
                     {
-                        targetSymbol.Change = xeEntry.Value.ToString();
+                        targetSymbol.Change = xeEntry.Value;
                     }
 
                     xeEntry = xeQuote.Element("changepercent");
                     if (xeEntry != null)
                     {
-                        targetSymbol.ChangePercent = xeEntry.Value.ToString();
+                        targetSymbol.ChangePercent = xeEntry.Value;
                     }
 
                     xeEntry = xeQuote.Element("open");
                     if (xeEntry != null)
                     {
-                        targetSymbol.Open = xeEntry.Value.ToString();
+                        targetSymbol.Open = xeEntry.Value;
                     }
 
                     xeEntry = xeQuote.Element("high");
                     if (xeEntry != null)
                     {
-                        targetSymbol.High = xeEntry.Value.ToString();
+                        targetSymbol.High = xeEntry.Value;
                     }
 
                     xeEntry = xeQuote.Element("low");
                     if (xeEntry != null)
                     {
-                        targetSymbol.Low = xeEntry.Value.ToString();
+                        targetSymbol.Low = xeEntry.Value;
                     }
 
                     xeEntry = xeQuote.Element("volume");
                     if (xeEntry != null)
                     {
-                        targetSymbol.Volume = xeEntry.Value.ToString();
+                        targetSymbol.Volume = xeEntry.Value;
                     }
 
                     xeEntry = xeQuote.Element("link");
                     if (xeEntry != null)
                     {
-                        targetSymbol.Link = xeEntry.Value.ToString();
+                        targetSymbol.Link = xeEntry.Value;
                     }
 
                     targetSymbol.IsQuoteXMLParsing = false;

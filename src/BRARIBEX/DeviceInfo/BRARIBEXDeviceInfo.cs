@@ -122,7 +122,7 @@ namespace BRARIBEX.DeviceInfo
             {
                 BRARIBEXDebug.LogReg("GetDeviceInfo init local info");
                 CultureInfo uiCulture = Thread.CurrentThread.CurrentUICulture;
-                m_sLocal = uiCulture.Name.ToString();
+                m_sLocal = uiCulture.Name;
             }
 
             BRARIBEXDebug.LogReg("GetDeviceInfo construc--");
