@@ -117,7 +117,7 @@ namespace StockWCR
                 m_LogoImgSrc.UriSource = new Uri("/StockWCR;component/Res/Generic/Images/Yahoo logo.png", UriKind.Relative );
             }
 
-            bool bRetrieveTimeDBOk = WCR_DB.GetInst().RetrieveDateTimeFromDB( out m_LastCheckTime, DATETIME_CHECKTIME );
+            WCR_DB.GetInst().RetrieveDateTimeFromDB( out m_LastCheckTime, DATETIME_CHECKTIME );
             
         }
 
@@ -257,7 +257,7 @@ namespace StockWCR
 
         private bool IsWCRUpdated(string szContent)
         {
-            bool bRet = false; ;
+            bool bRet = false;
 
             if ( m_szWCRContent != szContent)
             {

@@ -2243,7 +2243,7 @@ namespace ZalviDex
          *************************************************************/
         private void TriggerUpdateChart(string szServerUrl)
         {
-            ChartParameter param = new ChartParameter();
+            ChartParameter param = null;
             lock (m_ChartParameter)
             {
                 param = m_ChartParameter.Dequeue();
