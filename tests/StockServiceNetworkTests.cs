@@ -9,7 +9,7 @@ using ZalviDex;
 namespace StockWidget.Tests
 {
     /// <summary>
-    /// StockService's jobs through the stand-in servers; each test waits until its refresh is over.
+    /// StockService's work through the stand-in servers; each test waits until its refresh is over.
     /// </summary>
     public class StockServiceNetworkTests
     {

@@ -106,11 +106,11 @@ namespace StockWCR
                 m_GetSymbolURL = "http://api.finance-portal.example/dgw?imei=DEVICEMOBILE&apptype=finance&src=PARTNER01";
             }
 
-            Stream strLogoImg = null;
-            bool bRetrieveImgDBOk = WCR_DB.GetInst().RetrieveStreamFromDB(out strLogoImg, STREAM_LOGO);            
-            if( bRetrieveImgDBOk && strLogoImg != null )
+            Stream streamLogoImg = null;
+            bool bRetrieveImgDBOk = WCR_DB.GetInst().RetrieveStreamFromDB(out streamLogoImg, STREAM_LOGO);            
+            if( bRetrieveImgDBOk && streamLogoImg != null )
             {   
-                m_LogoImgSrc.SetSource(strLogoImg);
+                m_LogoImgSrc.SetSource(streamLogoImg);
             }
             else
             {

@@ -91,11 +91,11 @@ namespace WidgetContentRouter
                 strRequest += "&pty=" + req.Pty;
             }
             UTF8Encoding utf8 = new UTF8Encoding();
-            byte[] bytesDOWNLOAD_PACKAGE  = utf8.GetBytes(strRequest);
+            byte[] bytesRequest  = utf8.GetBytes(strRequest);
             try
             {
                 Stream stream = httpWebRequest.EndGetRequestStream(asynchronousResult);
-                stream.Write(bytesDOWNLOAD_PACKAGE, 0, bytesDOWNLOAD_PACKAGE.Length);
+                stream.Write(bytesRequest, 0, bytesRequest.Length);
                 stream.Close();
                 httpWebRequest.BeginGetResponse(new AsyncCallback(ResponseCallback), httpWebRequest);
             }

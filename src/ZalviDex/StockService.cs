@@ -1748,7 +1748,7 @@ namespace ZalviDex
             }
         }
 
-        #region -- WCC_Mgr singleton functions
+        #region -- StockService singleton functions
 
         /*************************************************************
          ** Function: GetInstance
@@ -2628,7 +2628,7 @@ namespace ZalviDex
 
 
         /*************************************************** 
-        * Function: ParseXML
+        * Function: ParseChartXML
         * Description:  To parse the ServerResponse xml document to a ChartInfo structure.
         * Calls: 
         * Parameters: 
